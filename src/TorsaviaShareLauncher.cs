@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -43,7 +44,7 @@ internal static class TorsaviaShareLauncher {
                 Thread.Sleep(500);
                 try {
                     string statusPath = Path.Combine(root, "用户数据", "运行状态.json");
-                    var status = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(statusPath));
+                    var status = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(statusPath));
                     // Ready counts only if the status file names this process's id and the version
                     // just started, so a status left over from an earlier run is ignored.
                     if (Convert.ToInt32(status["pid"]) == process.Id && Convert.ToBoolean(status["ready"]) && Convert.ToString(status["appVersion"]) == version) { ready = true; break; }
